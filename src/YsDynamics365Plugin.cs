@@ -212,6 +212,7 @@ namespace YsDynamics365Plugin
             pingSender.SendAsync("127.0.0.1", null);
 
             authInfo.ClearAuthInfo();
+            expiresOn = DateTime.MinValue;
 
             return null;
         }
@@ -329,7 +330,7 @@ namespace YsDynamics365Plugin
                 DateTime? dtStart = convertToDateTime(input[4].ToString());
                 DateTime? dtEnd = convertToDateTime(input[5].ToString());
                 DateTime timeStart = (!dtStart.HasValue || !dtEnd.HasValue) ? DateTime.Now : dtStart.Value;
-                DateTime timeEnd = (!dtStart.HasValue || !dtEnd.HasValue) ? DateTime.Now : dtEnd.Value;
+                DateTime timeEnd = (!dtStart.HasValue || !dtEnd.HasValue) ? timeStart : dtEnd.Value;
 
                 string sendNumber = number.Length > length ? number.Substring(number.Length - length) : number;
 
