@@ -79,6 +79,7 @@ namespace Dynamics365
                 return 200;
             }
 
+            // The browser's record page above carries no token; the Web API below needs one.
             string authorization = request.Headers["Authorization"] ?? "";
             if (!authorization.StartsWith("Bearer ") || authorization.Length == "Bearer ".Length) return 401;
             bool representation = (request.Headers["Prefer"] ?? "").Contains("return=representation");
