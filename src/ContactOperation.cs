@@ -43,7 +43,7 @@ namespace YsDynamics365Plugin
 
         /// <summary>
         /// Returns "id&amp;account&amp;description" for the first account whose telephone1 contains
-        /// the number, or empty when none matches or the request fails.
+        /// the number, empty when none matches, or null when the request fails.
         /// </summary>
         private string FindAccount(string contactNumber)
         {
@@ -73,13 +73,13 @@ namespace YsDynamics365Plugin
             {
                 LogHelper.Log($"{DateTime.Now} Error: Find account [{contactNumber}] an exception occurs. Reason: {ex.Message}", false);
             }
-            return String.Empty;
+            return null;
         }
 
         /// <summary>
         /// Looks in contacts first (telephone1 or mobilephone) and falls back to accounts, so a
         /// contact match wins over an account match. Returns the same
-        /// "id&amp;table&amp;description" form.
+        /// "id&amp;table&amp;description" form, empty or null as above.
         /// </summary>
         private string FindContact(string contactNumber)
         {
@@ -103,7 +103,7 @@ namespace YsDynamics365Plugin
             {
                 LogHelper.Log($"{DateTime.Now} Error: Find contact [{contactNumber}] an exception occurs. Reason: {ex.Message}", false);
             }
-            return String.Empty;
+            return null;
         }
 
         /// <summary>
@@ -135,8 +135,8 @@ namespace YsDynamics365Plugin
         }
 
         /// <summary>
-        /// Returns the record URL to open, or empty when nothing is found and creation is off or
-        /// fails. New records are always created as contacts.
+        /// Returns the record URL to open, or empty when the lookup fails, or nothing is found and
+        /// creation is off or fails. New records are always created as contacts.
         /// </summary>
         public string ShowContact(string contactNumber, bool createIfNotFound)
         {
@@ -146,7 +146,7 @@ namespace YsDynamics365Plugin
             string findRet = FindContact(contactNumber);
             if (String.IsNullOrEmpty(findRet))
             {
-                if (createIfNotFound)
+                if (createIfNotFound && findRet != null)
                 {
                     sysid = CreateNewContact(contactNumber);
                     table = "contact";
@@ -181,7 +181,7 @@ namespace YsDynamics365Plugin
 
         /// <summary>
         /// Puts one call-history line at the front of the found record's description. Returns true
-        /// only if the PUT returns a non-empty body. No record is created when none is found.
+        /// only if the PUT succeeds. No record is created when none is found.
         /// </summary>
         public bool StoreCallInformation(string contactNumber, string callType, string callState, DateTime callStart, DateTime callEnd)
         {
@@ -213,7 +213,7 @@ namespace YsDynamics365Plugin
                     description.value = curData + orgDescription;
                     string httpbody = JsonConvert.SerializeObject(description);
                     string ret = MyWebService.HttpPut(url, httpbody, authInfo.accessToken);
-                    if (!String.IsNullOrEmpty(ret))
+                    if (ret != null)
                     {
                         return true;
                     }

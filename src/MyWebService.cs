@@ -6,8 +6,8 @@ using System.IO;
 namespace YsDynamics365Plugin
 {
     /// <summary>
-    /// Each method returns the response body, or an empty string on any error or timeout. Errors
-    /// are logged, never thrown.
+    /// Each method returns the response body, or on any error or timeout an empty string (null
+    /// from HttpPut, whose success may have no body). Errors are logged, never thrown.
     /// </summary>
     static class MyWebService
     {
@@ -113,7 +113,7 @@ namespace YsDynamics365Plugin
 
         static public string HttpPut(string url, string httpbody, string token)
         {
-            string html = "";
+            string html = null;
 
             try
             {
@@ -132,8 +132,6 @@ namespace YsDynamics365Plugin
                     httpWebRequest.Headers["Authorization"] = "Bearer " + token;
                     httpWebRequest.Headers.Add("OData-MaxVersion", "4.0");
                     httpWebRequest.Headers.Add("OData-Version", "4.0");
-                    // With return=representation the caller treats a non-empty body as success. An
-                    // empty 204 reply would count as failure.
                     httpWebRequest.Headers.Add("Prefer", "return=representation");
                 }
                 else

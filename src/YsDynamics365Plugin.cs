@@ -39,7 +39,7 @@ namespace YsDynamics365Plugin
 
     /// <summary>
     /// Entry points take object arrays and return codes: "401" means SetParams has not been called,
-    /// "402" means a parameter is empty, "404" means sign-in failed, and "" means done.
+    /// "402" means a parameter is empty or can't be used, "404" means sign-in failed, and "" means done.
     /// </summary>
     public class YsDynamics365Plugin
     {
@@ -120,6 +120,7 @@ namespace YsDynamics365Plugin
         {
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             LogHelper.SetLogPath(input.ToString());
@@ -134,6 +135,7 @@ namespace YsDynamics365Plugin
         {
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             for (Int32 count = 0; count < input.Length; count++)
@@ -176,6 +178,7 @@ namespace YsDynamics365Plugin
 
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             LogHelper.Log($"{DateTime.Now} Notice: ----async end.---- ", false);
@@ -185,7 +188,7 @@ namespace YsDynamics365Plugin
             {
                 resource = input[0].ToString();
                 appId = input[1].ToString();
-                string orgin = resource.Substring(0, resource.IndexOf(@"/", 8) == -1 ? resource.Length : resource.Length - 1);
+                string orgin = resource.Substring(0, resource.IndexOf(@"/", 8) == -1 ? resource.Length : resource.IndexOf(@"/", 8));
                 authInfo.SetAuthInfo(orgin, appId);
 
                 RefreshToken(orgin, appId);
@@ -209,6 +212,7 @@ namespace YsDynamics365Plugin
         {
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             authInfo.ClearAuthInfo();
@@ -243,6 +247,7 @@ namespace YsDynamics365Plugin
 
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             LogHelper.Log($"{DateTime.Now} Notice: ----async end.---- ", false);
@@ -286,7 +291,7 @@ namespace YsDynamics365Plugin
             catch (Exception ex)
             {
                 LogHelper.Log($"{DateTime.Now} Error: New ShowContact an exception occurs. Reason: {ex.Message}", false);
-                return "";
+                return errorParams;
             }
 
             return "";
@@ -318,6 +323,7 @@ namespace YsDynamics365Plugin
 
             //保活
             var pingSender = new Ping();
+            pingSender.PingCompleted += (sender, e) => ((IDisposable)sender).Dispose();
             pingSender.SendAsync("127.0.0.1", null);
 
             LogHelper.Log($"{DateTime.Now} Notice: ----async end.---- ", false);
@@ -361,7 +367,7 @@ namespace YsDynamics365Plugin
             catch (Exception ex)
             {
                 LogHelper.Log($"{DateTime.Now} Error: StoreCallInformation an exception occurs. Reason: {ex.Message}", false);
-                return "";
+                return errorParams;
             }
 
             return "";

@@ -33,7 +33,8 @@ namespace Tests
             browser = Path.Combine(folder, "browser.sh");
             File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> \"$0.urls\"\n");
             Process.Start("chmod", "+x " + browser).WaitForExit();
-            Assert.Equal("", plugin.AccessToken(new object[] { root + "/", Guid.NewGuid().ToString() }).Result);
+            // Signs in with the Web API's root, as a client is usually given it.
+            Assert.Equal("", plugin.AccessToken(new object[] { root + "/api/data/v8.2/", Guid.NewGuid().ToString() }).Result);
         }
 
         public void Dispose() => server.Stop();
@@ -68,6 +69,11 @@ namespace Tests
             JObject created = server.Records["contacts"].Cast<JObject>().Single(r => (string)r["mobilephone"] == "00001111");
             Assert.Equal("Edit Last Name", (string)created["lastname"]);
             Assert.Equal(new[] { Page("contact", (string)created["contactid"]) }, Opened(1));
+            // A contact query that fails with a server error creates no second contact.
+            var contacts = (JArray)server.Records["contacts"];
+            contacts.Add(JValue.CreateNull());
+            await plugin.ShowContact(new object[] { "+8613812345678", "8", "1", browser });
+            Assert.Equal(3, contacts.Count);
         }
 
         [Fact]
@@ -97,6 +103,7 @@ namespace Tests
             Assert.Equal(before, server.Records.ToString());
             await plugin.StoreCallInformation(new object[] { "87654321", "8", "Inbound", "Answered", "13/12/2026 10:00", "2026-12-13 10:05:00" });
             Assert.EndsWith(": Inbound call from number 87654321 (0 minutes)\r\nMet at the fair.", (string)Record("contact", Mobile)["description"]);
+            Assert.Equal("402", await plugin.StoreCallInformation(new object[] { "87654321", "eight", "Inbound", "Answered", "2026-12-13 10:00:00", "2026-12-13 10:05:00" }));
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for a Dynamics 365 organisation's Web API v8.2, which can't be had here. It answers only
 // what the plug-in asks: contacts and accounts looked up with $select and contains() filters, a
-// contact created by POST, one field set by PUT, and the main.aspx record page that the browser
-// opens. Records come from a JSON file with "contacts" and "accounts" arrays and are held in memory.
+// contact created by POST, one field set by PUT (204 with no body, as the service answers), and the
+// main.aspx record page that the browser opens. Records come from a JSON file with "contacts" and
+// "accounts" arrays and are held in memory.
 // Start: mono Dynamics365.exe http://127.0.0.1:5555/ records.json
 using System;
 using System.IO;
@@ -116,9 +117,7 @@ namespace Dynamics365
                 JObject record = Find(field.Groups[1].Value.TrimEnd('s'), field.Groups[2].Value);
                 if (record == null) return 404;
                 record[field.Groups[3].Value] = JObject.Parse(text)["value"];
-                if (!representation) return 204;
-                body = new JObject(new JProperty(field.Groups[3].Value, record[field.Groups[3].Value])).ToString(Formatting.None);
-                return 200;
+                return 204;
             }
             return 404;
         }
