@@ -31,10 +31,10 @@ namespace YsDynamics365Plugin
                 File.Move(path, destPath);
             }
 
-            StreamWriter sw2 = new StreamWriter(path, true);
-            sw2.Write(data + "\r\n");
-            sw2.Flush();
-            sw2.Close();
+            StreamWriter sw = new StreamWriter(path, true);
+            sw.Write(data + "\r\n");
+            sw.Flush();
+            sw.Close();
         }
 
         /// <summary>

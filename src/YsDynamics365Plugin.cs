@@ -188,10 +188,10 @@ namespace YsDynamics365Plugin
             {
                 resource = input[0].ToString();
                 appId = input[1].ToString();
-                string orgin = resource.Substring(0, resource.IndexOf(@"/", 8) == -1 ? resource.Length : resource.IndexOf(@"/", 8));
-                authInfo.SetAuthInfo(orgin, appId);
+                string origin = resource.Substring(0, resource.IndexOf(@"/", 8) == -1 ? resource.Length : resource.IndexOf(@"/", 8));
+                authInfo.SetAuthInfo(origin, appId);
 
-                RefreshToken(orgin, appId);
+                RefreshToken(origin, appId);
                 if (!String.IsNullOrEmpty(authInfo.accessToken))
                 {
                     LogHelper.Log($"{DateTime.Now} AccessToken success. ", false);
