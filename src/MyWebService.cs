@@ -87,8 +87,8 @@ namespace YsDynamics365Plugin
 
                 LogHelper.Log($"{DateTime.Now} Post Request Body: {httpbody}. ", false);
                 byte[] data = Encoding.UTF8.GetBytes(httpbody);
-                httpWebRequest.ContentLength = Encoding.UTF8.GetBytes(httpbody).Length;
-                using (System.IO.Stream reqStream = httpWebRequest.GetRequestStream())
+                httpWebRequest.ContentLength = data.Length;
+                using (Stream reqStream = httpWebRequest.GetRequestStream())
                 {
                     //发送POST数据
                     reqStream.Write(data, 0, data.Length);
@@ -141,9 +141,9 @@ namespace YsDynamics365Plugin
 
                 LogHelper.Log($"{DateTime.Now} Put Request Body: {httpbody}. ", false);
                 byte[] data = Encoding.UTF8.GetBytes(httpbody);
-                httpWebRequest.ContentLength = Encoding.UTF8.GetBytes(httpbody).Length;
+                httpWebRequest.ContentLength = data.Length;
 
-                using (System.IO.Stream reqStream = httpWebRequest.GetRequestStream())
+                using (Stream reqStream = httpWebRequest.GetRequestStream())
                 {
                     //发送PUT数据
                     reqStream.Write(data, 0, data.Length);

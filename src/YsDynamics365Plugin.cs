@@ -99,12 +99,11 @@ namespace YsDynamics365Plugin
         /// </summary>
         void RefreshToken(string _resource, string _appId)
         {
-            string _clientId = _appId;
             string _redirectUri = "https://localhost/api/oauth2crm";
             try
             {
                 AuthenticationContext authenticationContext = new AuthenticationContext("https://login.windows.net/common", false);
-                AuthenticationResult result = authenticationContext.AcquireToken(resource: _resource, clientId: _clientId, redirectUri: new Uri(_redirectUri));
+                AuthenticationResult result = authenticationContext.AcquireToken(resource: _resource, clientId: _appId, redirectUri: new Uri(_redirectUri));
                 authInfo.accessToken = result.AccessToken;
                 // ExpiresOn's clock time is kept without its offset, then compared with UTC now by
                 // callers.
@@ -255,7 +254,7 @@ namespace YsDynamics365Plugin
             {
                 string number = input[0].ToString();
                 int length = int.Parse(input[1].ToString());
-                bool createIfNotFound = Convert.ToInt32(input[2].ToString()) > 0 ? true : false;
+                bool createIfNotFound = Convert.ToInt32(input[2].ToString()) > 0;
                 string customBrowserPath = input[3].ToString();
 
                 // Keeps only the last length digits. For example, "+8613812345678" with length 8
